@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
-using SELVARIX.Weld.Base.Portable;
 
 namespace SELVARIX.Weld.Base
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using SELVARIX.Weld.Base.Portable;
 
 namespace SELVARIX.Weld.Base
 {

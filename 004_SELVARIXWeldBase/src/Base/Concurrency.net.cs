@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
 
-using SELVARIX.Weld.Base.Portable;
 
 namespace SELVARIX.Weld.Base
 {

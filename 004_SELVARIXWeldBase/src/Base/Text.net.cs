@@ -1,6 +1,5 @@
 using System.Linq;
 
-using SELVARIX.Weld.Base.Portable;
 
 namespace SELVARIX.Weld.Base
 {

@@ -39,6 +39,16 @@ namespace SELVARIX.Weld.Base
 			}
 		}
 
+		public TimerScope(string context, object detail = null,
+			bool debugger_attached = true,
+			bool round_milliseconds = true,
+			System.TimeSpan? span_display = default(System.TimeSpan?),
+			System.TimeSpan? span_warn = default(System.TimeSpan?),
+			System.Diagnostics.PerformanceCounter counter = null)
+			: this(context, detail == null ? null : (System.Func<object>) (() => detail), debugger_attached, round_milliseconds, span_display, span_warn, counter)
+		{
+		}
+
 		public void Dispose()
 		{
 			try

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 
-using SELVARIX.Weld.Base.Portable;
 
 namespace SELVARIX.Weld.Base
 {
@@ -77,7 +76,7 @@ namespace SELVARIX.Weld.Base
 			return System.Net.HttpStatusCode.InternalServerError;
 		}
 
-		public static void KillIgnoreErrors(Process process)
+		public static void KillIgnoreErrors(this Process process)
 		{
 			if (!process.HasExited)
 			{

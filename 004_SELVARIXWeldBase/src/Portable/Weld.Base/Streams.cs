@@ -78,7 +78,7 @@ namespace SELVARIX.Weld.Base
       return Task.Factory.Iterate(_ReadBufferAsync(stream, buffer, byte_index, byte_count));
     }
 
-    public static Task<byte []> ReadFramedBufferAsync (Stream stream)
+    public static Task<byte []> ReadFramedBufferAsync (this Stream stream)
     {
       return Concurrency.Iterate<byte []>(tcs => _ReadFramedBufferAsync(tcs, stream), null);
     }
@@ -120,7 +120,7 @@ namespace SELVARIX.Weld.Base
       }
     }
 
-    public static Task WriteFramedBufferAsync (Stream source, Stream target)
+    public static Task WriteFramedBufferAsync (this Stream source, Stream target)
     {
       return Task.Factory.Iterate(_WriteFramedBufferAsync(source, target));
     }
@@ -215,7 +215,7 @@ namespace SELVARIX.Weld.Base
       }
     }
 
-    public static Task CopyStreamAsync (Stream source, Stream target, CancellationToken? cancelToken = null, long byte_maximum = -1)
+    public static Task CopyStreamAsync (this Stream source, Stream target, CancellationToken? cancelToken = null, long byte_maximum = -1)
     {
       if (cancelToken == null)
       {

@@ -10,7 +10,7 @@ namespace SELVARIX.Weld.Base {
 		}
 
 		public static IEnumerable<Task> _RunProcessAsync(TaskCompletionSource<Process> tcs, string path_working_directory, string path_executable, string arguments, TimeSpan timeout) {
-			using (new TimerScope("RunProcess", string.Join(" ", path_working_directory, path_executable, arguments), shouldStopTimerOverride: true, shouldLogOnStopTimer: true)) {
+			using (new TimerScope("RunProcess", string.Join(" ", path_working_directory, path_executable, arguments), span_display: TimeSpan.Zero)) {
 				var startInfo = new ProcessStartInfo() {
 					Arguments = arguments,
 					CreateNoWindow = true,

@@ -46,11 +46,11 @@ namespace SELVARIX.Weld.Base {
         /// <summary>
         /// This can merge the typeless MemberInfo into a Type[] of the appropriate class of MemberInfo.
         /// </summary>
-        static public Type FindMemberType(MemberInfo member_info) {
+        static public Type FindMemberType(this MemberInfo member_info) {
             return TypesPortable.FindMemberType(member_info);
         }
 
-        static public object GetMemberValue(MemberInfo member_info, object target) {
+        static public object GetMemberValue(this MemberInfo member_info, object target) {
             return TypesPortable.GetMemberValue(member_info, target);
         }
         static public bool TryGetMemberValue(MemberInfo member_info, object target, out object value) {
@@ -61,7 +61,7 @@ namespace SELVARIX.Weld.Base {
             return TypesPortable.TrySetMemberValue(member_info, target, value);
         }
 
-        static public void SetMemberValue(MemberInfo member_info, object target, object value) {
+        static public void SetMemberValue(this MemberInfo member_info, object target, object value) {
             TypesPortable.SetMemberValue(member_info, target, value);
         }
 
@@ -114,7 +114,7 @@ namespace SELVARIX.Weld.Base {
             return TypesPortable.MakeInstance(type, value_by_member);
         }
 
-        static public object ChangeType(object source, Type type, CultureInfo culture_info) {
+        static public object ChangeType(this object source, Type type, CultureInfo culture_info) {
             return TypesPortable.ChangeType(source, type, culture_info);
         }
 
@@ -126,9 +126,9 @@ namespace SELVARIX.Weld.Base {
             return TypesPortable.ForceEvaluation(enumerable);
         }
 
-        static public IEnumerable<MemberInfo> Members(Type type, MemberTypes member_types = MemberTypes.Field | MemberTypes.Property, BindingFlags binding_flags = BindingFlags.Instance | BindingFlags.Public) {
-            return from member_info in type.GetMembers(binding_flags)
-                   where member_types.HasFlag(member_info.MemberType)
+        static public IEnumerable<MemberInfo> Members(this Type type, MemberTypes types = MemberTypes.Field | MemberTypes.Property, BindingFlags flags = BindingFlags.Instance | BindingFlags.Public) {
+            return from member_info in type.GetMembers(flags)
+                   where types.HasFlag(member_info.MemberType)
                    select member_info;
         }
 
@@ -156,7 +156,7 @@ namespace SELVARIX.Weld.Base {
 
         #region assembly/type manipulation
 
-        static public string RemoveSignature(string assemblyQualifiedName, Func<Assembly, bool> ShouldRemove) {
+        static public string RemoveSignature(this string assemblyQualifiedName, Func<Assembly, bool> ShouldRemove) {
             var nameByFull = new Dictionary<string, string>();
 
             Type.GetType(assemblyQualifiedName,

@@ -52,6 +52,12 @@ namespace SELVARIX.Weld.Base {
 			return new WriterScope(reader_writer_lock);
 		}
 
+		// enters the semaphore; disposing the result releases it
+		public static async Task<IDisposable> WithWaitAsync(this SemaphoreSlim semaphore) {
+			await semaphore.WaitAsync().DropContext();
+			return System.Reactive.Disposables.Disposable.Create(() => semaphore.Release());
+		}
+
 		public static Value Memoize<Key, Value>(IDictionary<Key, Value> valueByKey, ReaderWriterLockSlim mutex, Key key, Func<Key, Value> MakeValue) {
 			// 1) Attempt to find an existing value under a shared read lock
 			bool found = false;

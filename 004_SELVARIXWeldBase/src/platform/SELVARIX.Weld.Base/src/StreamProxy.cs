@@ -18,6 +18,11 @@ namespace SELVARIX.Weld.Base
             _stream = stream;
         }
 
+        public StreamProxy Clone()
+        {
+            return new StreamProxy(_stream);
+        }
+
         void IStream.Clone(out IStream ppstm)
         {
             ppstm = this.Clone();

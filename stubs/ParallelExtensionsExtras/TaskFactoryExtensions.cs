@@ -12,7 +12,8 @@ namespace System.Threading.Tasks
 			return Iterate(factory, source, CancellationToken.None);
 		}
 
-		// Steps the iterator on the thread pool, one step after each yielded task has completed in any state.
+		// Steps the iterator on the thread pool, one step after each yielded task has completed in any state;
+		// once the token is canceled no step is taken and the result is canceled.
 		public static Task Iterate(this TaskFactory factory, IEnumerable<Task> source, CancellationToken token)
 		{
 			var tcs = new TaskCompletionSource<object>();
@@ -22,6 +23,7 @@ namespace System.Threading.Tasks
 			{
 				try
 				{
+					token.ThrowIfCancellationRequested();
 					if (enumerator.MoveNext())
 					{
 						enumerator.Current.ContinueWith(step, TaskScheduler.Default);

@@ -47,5 +47,84 @@ namespace SELVARIX.Tests
 				Assert.Equal(payload, read.Result);
 			}
 		}
+		[Fact]
+		public void CopyStreamAsyncFromMemoryFileAndNetwork()
+		{
+			var bytes = Enumerable.Range(0, 20000).Select(i => (byte)i).ToArray();
+			var memory = new MemoryStream();
+			var from_memory = new MemoryStream();
+			from_memory.Write(bytes, 0, bytes.Length);
+			from_memory.Position = 100;
+			Assert.True(from_memory.CopyStreamAsync(memory).Wait(Bound));
+			Assert.Equal(bytes.Skip(100), memory.ToArray());
+
+			var path = Path.GetTempFileName();
+			try
+			{
+				File.WriteAllBytes(path, bytes);
+				var into = new MemoryStream();
+				using (var file = File.OpenRead(path))
+					Assert.True(file.CopyStreamAsync(into).Wait(Bound));
+				Assert.Equal(bytes, into.ToArray());
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+
+			var pair = Pair();
+			using (pair.Item1)
+			using (pair.Item2)
+			{
+				pair.Item1.GetStream().Write(bytes, 0, bytes.Length);
+				pair.Item1.Client.Shutdown(SocketShutdown.Send);
+				var copy = pair.Item2.GetStream().CopyStreamAsync(new MemoryStream(), null, 1000);
+				var error = Assert.Throws<AggregateException>(() => copy.Wait(Bound));
+				Assert.Contains("too many bytes read", error.InnerException.Message);
+			}
+		}
+
+		[Fact]
+		public void ReadBufferAsyncReportsUnderflow()
+		{
+			var pair = Pair();
+			using (pair.Item1)
+			using (pair.Item2)
+			{
+				pair.Item1.GetStream().Write(new byte[] { 1, 2, 3 }, 0, 3);
+				pair.Item1.Client.Shutdown(SocketShutdown.Send);
+				var read = Streams.ReadBufferAsync(pair.Item2.GetStream(), new byte[10], 0, 10);
+				var error = Assert.Throws<AggregateException>(() => read.Wait(Bound));
+				Assert.Equal("buffer underflow: 3 of 10 expected.", error.InnerException.Message);
+			}
+		}
+
+		[Fact]
+		public void CopyToMemoryStreamAsyncRewinds()
+		{
+			var copy = new MemoryStream(new byte[] { 5, 6, 7 }).CopyToMemoryStreamAsync();
+			Assert.True(copy.Wait(Bound));
+			Assert.Equal(0, copy.Result.Position);
+			Assert.Equal(new byte[] { 5, 6, 7 }, copy.Result.ToArray());
+		}
+
+		[Fact]
+		public void StreamProxyServesIStream()
+		{
+			var stream = new MemoryStream();
+			IStream proxy = new StreamProxy(stream);
+			proxy.Write(new byte[] { 1, 2, 3, 4 }, 4, IntPtr.Zero);
+			proxy.Seek(1, 0, IntPtr.Zero);
+			IStream clone;
+			proxy.Clone(out clone);
+			var buffer = new byte[2];
+			clone.Read(buffer, 2, IntPtr.Zero);
+			Assert.Equal(new byte[] { 2, 3 }, buffer);
+			STATSTG stat;
+			proxy.Stat(out stat, 0);
+			Assert.Equal(4, stat.cbSize);
+			Assert.Equal(2, stat.grfMode);
+			Assert.Throws<NotSupportedException>(() => proxy.Revert());
+		}
 	}
 }

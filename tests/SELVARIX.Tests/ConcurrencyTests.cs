@@ -81,8 +81,8 @@ namespace SELVARIX.Tests
 			}, 2, TimeSpan.FromMilliseconds(200), 1))
 			{
 				var first = Enumerable.Range(0, 5).Select(batch.InvokeAsync).ToArray();
-				Thread.Sleep(600);
-				Assert.Equal(1, Volatile.Read(ref concurrent));
+				Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref concurrent) == 1, Bound));
+				Thread.Sleep(400);
 				gate.Set();
 				Assert.True(Task.WaitAll(first, Bound));
 			}

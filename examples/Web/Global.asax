@@ -1,0 +1,1 @@
+<%@ Application Inherits="WebExample.Global" Language="C#" %>

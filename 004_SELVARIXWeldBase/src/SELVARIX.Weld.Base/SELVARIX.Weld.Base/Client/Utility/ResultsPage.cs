@@ -130,10 +130,13 @@ namespace SELVARIX.Weld.Base {
 
 		private readonly QueryOperationResponse<T> _response;
 
+		private readonly List<T> _results;
+
 		private ResultsPage(DataServiceContext context, DataServiceQuery<T> query, QueryOperationResponse<T> response = null) {
 			this._context = context;
 			this._query = query;
 			this._response = response;
+			this._results = response == null ? null : response.ToList(); // a response enumerates only once
 		}
 
 		public static Task<IResultsPage<T>> InitiateAsync(DataServiceContext context, DataServiceQuery<T> query) {
@@ -156,7 +159,7 @@ namespace SELVARIX.Weld.Base {
 				if (_response == null) {
 					throw new InvalidOperationException();
 				} else {
-					return _response;
+					return _results;
 				}
 			}
 		}

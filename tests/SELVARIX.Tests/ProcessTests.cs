@@ -44,32 +44,18 @@ namespace SELVARIX.Tests
 			Assert.True(watch.Elapsed < TimeSpan.FromSeconds(15));
 		}
 
-		sealed class Recorder : TraceListener
-		{
-			public readonly System.Text.StringBuilder Text = new System.Text.StringBuilder();
-			public override void Write(string message) { lock (Text) Text.Append(message); }
-			public override void WriteLine(string message) { lock (Text) Text.AppendLine(message); }
-		}
-
 		[Fact]
 		public void ValidationRunProcessAsyncReportsStandardErrorAndTracesOutput()
 		{
-			var recorder = new Recorder();
-			Trace.Listeners.Add(recorder);
-			try
+			using (var recorder = new TraceRecorder())
 			{
 				Assert.True(Validation.RunProcessAsync(Path.GetTempPath(), "/bin/sh", "-c \"echo traced-output\"", Bound).Wait(Bound));
-				lock (recorder.Text)
-					Assert.Contains("traced-output", recorder.Text.ToString());
+				Assert.Contains("traced-output", recorder.Text);
 
 				var failing = Validation.RunProcessAsync(Path.GetTempPath(), "/bin/sh", "-c \"echo broken 1>&2\"", Bound);
 				var error = Assert.Throws<AggregateException>(() => failing.Wait(Bound));
 				Assert.IsType<ApplicationException>(error.InnerException);
 				Assert.Equal("broken", error.InnerException.Message.Trim());
-			}
-			finally
-			{
-				Trace.Listeners.Remove(recorder);
 			}
 		}
 	}

@@ -139,7 +139,7 @@ namespace SELVARIX.Weld.Base
 					return resultStream.ToArray();
 				}
 			}
-			catch (InvalidDataException)
+			catch (Exception error) when (error is InvalidDataException || error is IOException) // Mono reports bad data as an IOException
 			{
 				if (passthroughOnFormatFailure)	{
 					return source;

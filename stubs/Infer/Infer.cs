@@ -37,11 +37,6 @@ namespace MicrosoftResearch.Infer.Maths
 			get { return _values[index]; }
 			set { _values[index] = value; }
 		}
-
-		public override string ToString()
-		{
-			return string.Join(" ", _values);
-		}
 	}
 
 	public class PositiveDefiniteMatrixException : Exception

@@ -66,6 +66,19 @@ namespace SELVARIX.Tests
 				using (var file = File.OpenRead(path))
 					Assert.True(file.CopyStreamAsync(into).Wait(Bound));
 				Assert.Equal(bytes, into.ToArray());
+
+				var frames = new MemoryStream();
+				Assert.True(new MemoryStream(bytes, 0, 5, false, true).WriteFramedBufferAsync(frames).Wait(Bound));
+				using (var file = File.OpenRead(path))
+					Assert.True(file.WriteFramedBufferAsync(frames).Wait(Bound));
+				Assert.True(new MemoryStream(bytes, 0, 3, false, true).WriteFramedBufferAsync(frames).Wait(Bound));
+				frames.Position = 0;
+				foreach (var expected in new[] { bytes.Take(5), bytes, bytes.Take(3) })
+				{
+					var read = frames.ReadFramedBufferAsync();
+					Assert.True(read.Wait(Bound));
+					Assert.Equal(expected, read.Result);
+				}
 			}
 			finally
 			{

@@ -168,6 +168,7 @@ namespace SELVARIX.Weld.Base
           }
         }
         while (margin != 0);
+        memory_target.Position = write;
         yield break;
       }
 

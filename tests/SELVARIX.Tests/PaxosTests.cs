@@ -4,6 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
+using Microsoft.Isam.Esent.Interop;
 using SELVARIX.Paxos;
 using SELVARIX.Paxos.Esent;
 using SELVARIX.Paxos.Network;
@@ -66,6 +69,18 @@ namespace SELVARIX.Tests
 					Assert.IsType<ProposalStop>(storage.Learned(1).proposal);
 				}
 			}
+
+			// a database file left without its tables fails to open once, and is removed so that the next start makes it anew
+			var half = FileSystem.MakeTemporaryDirectory(Path.GetTempPath());
+			using (new FileSystem.DirectoryScope(half))
+			{
+				using (var instance = new Instance(half, half, TermGrbit.None))
+				using (var session = new Session(instance))
+					new Database(session, Path.Combine(half, "paxos.db"), null, CreateDatabaseGrbit.None).Dispose();
+				Assert.ThrowsAny<EsentException>(() => new EsentStorage<string, object>(half, null));
+				using (var storage = new EsentStorage<string, object>(half, null))
+					Assert.Empty(storage.AcceptedInstances);
+			}
 		}
 
 		[Fact]
@@ -109,6 +124,25 @@ namespace SELVARIX.Tests
 					meshA.OnNext(Tuple.Create(a, "to self"));
 					Assert.True(atA.TryTake(out item, Bound));
 					Assert.Equal(Tuple.Create(a, "to self"), item);
+
+					// a frame holding a type that no message is made of is refused unbuilt, and its connection closed
+					using (var peer = new TcpClient())
+					{
+						peer.Connect(b);
+						var stream = peer.GetStream();
+						foreach (var frame in new object[] { new IPEndPoint(IPAddress.Parse("127.0.0.1"), Network.FindUnusedPort()), new Probe() })
+						{
+							var buffer = new MemoryStream();
+							new BinaryFormatter().Serialize(buffer, frame);
+							buffer.Position = 0;
+							Assert.True(buffer.WriteFramedBufferAsync(stream).Wait(Bound));
+						}
+						peer.ReceiveTimeout = (int)Bound.TotalMilliseconds;
+						int read;
+						try { read = stream.Read(new byte[1], 0, 1); } catch (IOException) { read = 0; }
+						Assert.Equal(0, read);
+					}
+					Assert.Equal(0, Probe.Built);
 				}
 				meshA.Dispose();
 				var deadline = DateTime.UtcNow + Bound;
@@ -116,6 +150,15 @@ namespace SELVARIX.Tests
 					System.Threading.Thread.Sleep(50);
 				Assert.False(Listening(a));
 			}
+		}
+
+		[Serializable]
+		public sealed class Probe
+		{
+			public static int Built;
+
+			[OnDeserialized]
+			void Count(StreamingContext context) { ++Built; }
 		}
 
 		static bool Listening(IPEndPoint endpoint)

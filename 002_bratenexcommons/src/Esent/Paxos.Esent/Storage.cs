@@ -90,7 +90,7 @@ namespace SELVARIX.Paxos.Esent {
 							}
 						} catch (EsentException e) {
 							Trace.TraceError("exception occured while creating paxos storage: {0}", e.Message);
-							try { File.Delete(pathStorage); } catch (Exception e2) { e2.Swallow(); }
+							try { File.Delete(_pathDatabase); } catch (Exception e2) { e2.Swallow(); }
 							throw;
 						}
 					try {
@@ -104,7 +104,7 @@ namespace SELVARIX.Paxos.Esent {
 						}
 					} catch (EsentException e) {
 						Trace.TraceError("exception occured while opening paxos storage: {0}", e.Message);
-						try { File.Delete(pathStorage); } catch (Exception e2) { e2.Swallow(); }
+						try { File.Delete(_pathDatabase); } catch (Exception e2) { e2.Swallow(); }
 						throw;
 					}
 				}

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reactive.Concurrency;
@@ -35,7 +37,7 @@ namespace SELVARIX.Paxos.Network {
         public Mesh                    (IPEndPoint self, IPEndPoint listen = null, Func <IFormatter> MakeFormatter = null)
         {
             _self               = self;
-            _MakeFormatter      = MakeFormatter ?? Serialization.MakeBinaryFormatter;
+            _MakeFormatter      = MakeFormatter ?? MakeMessageFormatter;
             _cancellation_token = _cancellation_token_source.Token;
 
             listen = listen ?? self;
@@ -50,6 +52,47 @@ namespace SELVARIX.Paxos.Network {
                 _cancellation_token_source.Cancel ();
                 _connection_by_remote.DisposeNoThrow ();
             } catch (Exception e) {e.Swallow ();}
+        }
+
+
+        // what a peer sends is not trusted: the default formatter builds only the types that messages are made of
+        private static IFormatter MakeMessageFormatter ()
+        {
+            var formatter = Serialization.MakeBinaryFormatter ();
+            formatter.Binder = new MessageBinder (formatter.Binder);
+            return formatter;
+        }
+
+
+        private sealed class MessageBinder : SerializationBinder {
+            private readonly SerializationBinder _binder;
+
+
+            public MessageBinder        (SerializationBinder binder)
+            {
+                _binder = binder;
+            }
+
+
+            public override Type BindToType (string assemblyName, string typeName)
+            {
+                var type = _binder.BindToType (assemblyName, typeName);
+                if (!IsMessageType (type))
+                    throw new SerializationException ("Mesh: " + type + " is not a message type");
+                return type;
+            }
+
+
+            private static bool IsMessageType (Type type)
+            {
+                if (type.IsArray)
+                    return IsMessageType (type.GetElementType ());
+                if (type.IsConstructedGenericType)
+                    return IsMessageType (type.GetGenericTypeDefinition ()) && type.GetGenericArguments ().All (IsMessageType);
+                return type.IsPrimitive || type.IsEnum || type == typeof (object) || type == typeof (string) || type == typeof (List <>)
+                    || type == typeof (IPEndPoint) || type == typeof (IPAddress) || type.Assembly == typeof (Mesh <T>).Assembly
+                    || type.Assembly == typeof (T).Assembly && type.Assembly != typeof (object).Assembly;
+            }
         }
 
 
@@ -130,7 +173,12 @@ namespace SELVARIX.Paxos.Network {
             var tcp_client = new TcpClient ();
             using (var connect_async = tcp_client.ConnectAsync (remote.Address, remote.Port)) {
                 yield return connect_async;
-                connect_async.Wait ();
+                try {
+                    connect_async.Wait ();
+                } catch {
+                    tcp_client.Close ();
+                    throw;
+                }
             }
 
             var connection = new Connection (tcp_client, _MakeFormatter ());

@@ -75,6 +75,7 @@ namespace SELVARIX.Paxos.Esent
         public void Dispose()
         {
             _storage.DisposeNoThrow();
+            _cache.DisposeNoThrow();
         }
 
         public override void Truncate(int count_truncated)

@@ -99,7 +99,7 @@ namespace SELVARIX.Weld.Base
                 }
 
                 checked {
-                    stream_compress.Write(stream_source.GetBuffer(), (int)stream_source.Position, (int)stream_source.Length);
+                    stream_compress.Write(stream_source.GetBuffer(), (int)stream_source.Position, (int)(stream_source.Length - stream_source.Position));
                 }
 				stream_compress.Flush();
 				stream_compress.DisposeNoThrow();
@@ -108,6 +108,16 @@ namespace SELVARIX.Weld.Base
 			}
             return stream_source;
         }
+
+        // a JSONP callback is written out as script: only a name, or a dotted path of names, may stand there
+        protected static string CheckCallback(string callback)
+        {
+            if (!string.IsNullOrEmpty(callback) && !CALLBACK.IsMatch(callback))
+                throw new HttpException(400, "invalid callback name");
+            return callback;
+        }
+
+        static readonly System.Text.RegularExpressions.Regex CALLBACK = new System.Text.RegularExpressions.Regex(@"^[A-Za-z_$][\w$]*(\.[A-Za-z_$][\w$]*)*\z");
         #endregion
     }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading.Tasks;
 using SELVARIX.Weld.Base;
 using Xunit;
 
@@ -10,6 +11,8 @@ namespace SELVARIX.Tests
 {
 	public class CollectionsTests
 	{
+		static readonly TimeSpan Bound = TimeSpan.FromSeconds(20);
+
 		[Fact]
 		public void RangesKeepASetOfIntegersAsRuns()
 		{
@@ -82,6 +85,8 @@ namespace SELVARIX.Tests
 			Assert.Equal(new[] { "1,2,3", "4,5,6", "7" }, Enumerable.Range(1, 7).Split(3).Select(chunk => string.Join(",", chunk)));
 			Assert.Equal(new[] { "1,2,3", "4,5,6", "7" }, Collection.Chunks(Enumerable.Range(1, 7), 3).Select(chunk => string.Join(",", chunk)));
 			Assert.Equal(new[] { 1, 2, 1, 2, 1 }, Collection.Cycle(new[] { 1, 2 }, 5));
+			Assert.True(Task.Run(() => Assert.Empty(Collection.Cycle(new int[0], 3))).Wait(Bound));
+			Assert.Single(new HashSet<string>(new[] { "a", "A" }, new Collection.EqualityComparer<string>(StringComparer.OrdinalIgnoreCase)));
 			int[] lhs = { 1, 3, 5, 7 }, rhs = { 3, 4, 7, 9 };
 			Assert.Equal(new[] { 1, 3, 4, 5, 7, 9 }, Collection.UnionSorted(lhs, rhs));
 			Assert.Equal(new[] { 3, 7 }, Collection.IntersectSorted(lhs, rhs));
@@ -115,6 +120,8 @@ namespace SELVARIX.Tests
 			Collection.SetDisposable(disposables, 1, () => new Disposable());
 			Assert.True(first.Disposed);
 			Assert.False(disposables[1].Disposed);
+			Collection.SetDisposable(disposables, 1, disposables[1]);
+			Assert.False(disposables[1].Disposed);
 
 			var byLengthThenText = new Comparison<string>[] { (a, b) => a.Length.CompareTo(b.Length), string.CompareOrdinal };
 			Assert.True(Collection.Compare(byLengthThenText, "zz", "aaa") < 0);
@@ -137,6 +144,8 @@ namespace SELVARIX.Tests
 			Assert.InRange(draws["three"] / (double)draws["one"], 2.6, 3.4);
 			Assert.Contains(items.GetNextRandom(), items.Skip(1));
 			Assert.Throws<Exception>(() => new Weighted[0].GetNextRandom());
+			var weightless = new[] { new Weighted { Weight = 0 } };
+			Assert.Throws<AggregateException>(() => Task.Run(() => weightless.GetNextRandom()).Wait(Bound));
 		}
 
 		[Fact]
@@ -229,6 +238,16 @@ namespace SELVARIX.Tests
 			Assert.False(Encoder.TryParse("ab!", out invalid));
 			Assert.False(Encoder.TryParse("", out invalid));
 			Assert.False(Encoder.TryParse("no dot", out guidBack));
+
+			// a fixed width when padded; a digit beyond the base or a value beyond the type is no number
+			Assert.Equal("000000FF", 255.Encode(16));
+			Assert.Equal(13, 1L.Encode().Length);
+			Assert.False(Encoder.TryParse("1A", out invalid, 10));
+			Assert.False(Encoder.TryParse("100000000", out invalid, 16));
+			Assert.False(Encoder.TryParse("10000", out shortBack, 16));
+			Assert.False(Encoder.TryParse("100", out byteBack, 16));
+			long longBack;
+			Assert.False(Encoder.TryParse("3W5E11264SGSG", out longBack));
 		}
 	}
 }

@@ -127,6 +127,10 @@ namespace SELVARIX.Tests
 				sharing.Remove("a");
 				Assert.Same(value, sharing.EnsureExistsAsync("a", make).Result);
 				Assert.Equal(4, made);
+
+				Func<string, Task<object>> throwing = key => { throw new InvalidOperationException(); };
+				Assert.IsType<InvalidOperationException>(Record.Exception(() => sharing.EnsureExistsAsync("c", throwing).Status));
+				Assert.True(sharing.EnsureExistsAsync("c", make).Wait(Bound));
 			}
 		}
 
@@ -244,6 +248,10 @@ namespace SELVARIX.Tests
 			input = 2;
 			Assert.Equal("x2", lazy.Value);
 			Assert.Equal(2, computed);
+			string text = null;
+			var length = new LazyWithDependency<string, int>(() => text, value => value == null ? -1 : value.Length);
+			Assert.Equal(-1, length.Value);
+			Assert.Equal(-1, length.Value);
 			Assert.Throws<ArgumentException>(() => new LazyWithDependency<int, int>(null, value => value));
 		}
 	}

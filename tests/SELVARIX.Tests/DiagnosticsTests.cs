@@ -54,6 +54,9 @@ namespace SELVARIX.Tests
 			Assert.True(HandlerCategory.Value);
 			Assert.Equal(@"\SELVARIX Handlers(*)\RequestsPerSecond", PerformanceCounters.CounterSpecifiers(typeof(HandlerCounters)).First());
 			var counters = new HandlerCounters("diagnostics");
+			// disposing one counter leaves the shared timer to the others
+			var factory = PerformanceCounters.MakeCounterFactory("disposed");
+			MaxAvePerformanceCounter.MakeCounter(factory("SELVARIX Handlers", "Average Operation time"), factory("SELVARIX Handlers", "Max Operation Time")).Dispose();
 			Assert.NotNull(counters.RequestsPerSecond);
 			Assert.True(counters.TryUpdate(10));
 			Assert.True(counters.TryUpdate(30));
@@ -156,7 +159,8 @@ namespace SELVARIX.Tests
 			Assert.Equal(new[] { "AggregateException", "InvalidOperationException", "ArgumentException", "FormatException" },
 				new AggregateException(first, second).EnumerateInner().Select(e => e.GetType().Name));
 			Assert.Same(first, new AggregateException(new AggregateException(first)).UnderlyingAggregate());
-			Assert.Throws<InvalidOperationException>(() => new AggregateException(first, second).UnderlyingAggregate());
+			var both = new AggregateException(first, second);
+			Assert.Same(both, both.UnderlyingAggregate());
 
 			var messages = new AggregateException(new WrapException("wrapped", first, null), second).GetSimpleAggregateMessages();
 			Assert.Contains("wrapped", messages);

@@ -100,6 +100,14 @@ namespace SELVARIX.Tests
 				Assert.Equal(5000, new FileInfo(Path.Combine(target, "b.txt")).Length);
 				Assert.Throws<InvalidDataException>(() => Zip.ExpandIntoDirectory(target)("../escaped.txt"));
 				Assert.Throws<InvalidDataException>(() => Zip.ExpandIntoDirectory(target)("/tmp/escaped.txt"));
+
+				// an archive that can only be read
+				var readOnly = new MemoryStream(archive.ToArray(), false);
+				Assert.Equal(5005, Zip.ArchiveLength(readOnly));
+				readOnly.Position = 0;
+				var again = FileSystem.EnsureDirectoryExists(Path.Combine(folder, "again")).FullName;
+				Assert.True(Zip.ExpandAsync(readOnly, Zip.ExpandIntoDirectory(again)).Wait(Bound));
+				Assert.Equal("alpha", File.ReadAllText(Path.Combine(again, "a.txt")));
 			}
 
 			var bytes = Enumerable.Range(0, 1000).Select(i => (byte)(i % 7)).ToArray();

@@ -21,6 +21,9 @@ namespace SELVARIX.Tests
 			Assert.Equal("test-v1", CiphersManager.GetVersionIfEncrypted(encrypted));
 			Assert.Equal("secret text", CiphersManager.Decrypt(encrypted));
 			Assert.Same(encrypted, CiphersManager.Encrypt(encrypted, "test-v1"));
+			var bracketed = CiphersManager.Encrypt("see [test-v1] here", "test-v1");
+			Assert.DoesNotContain("see", bracketed);
+			Assert.Equal("see [test-v1] here", CiphersManager.Decrypt(bracketed));
 		}
 
 		[Fact]
@@ -57,6 +60,8 @@ namespace SELVARIX.Tests
 			Assert.Throws<ArgumentException>(() => cipher.Encrypt(bytes, 30, 20));
 			Assert.Throws<ArgumentException>(() => cipher.Decrypt(new byte[0]));
 			Assert.Throws<ArgumentException>(() => new SymmetricCipher(" ", "pepper-salt", new AesManaged()));
+			var sized = new SymmetricCipher("key", "pepper-salt", new AesManaged());
+			Assert.Equal(bytes, sized.Decrypt(sized.Encrypt(bytes)));
 			Assert.ThrowsAny<CryptographicException>(() => cipher.Decrypt(new byte[] { 1, 2, 3 }));
 		}
 

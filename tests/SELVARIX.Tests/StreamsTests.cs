@@ -57,6 +57,19 @@ namespace SELVARIX.Tests
 			from_memory.Position = 100;
 			Assert.True(from_memory.CopyStreamAsync(memory).Wait(Bound));
 			Assert.Equal(bytes.Skip(100), memory.ToArray());
+			foreach (var hidden in new[] { new MemoryStream(bytes), new MemoryStream(bytes, 100, 50, false, true) })
+			{
+				var copied = new MemoryStream();
+				Assert.True(hidden.CopyStreamAsync(copied).Wait(Bound));
+				Assert.Equal(hidden.ToArray(), copied.ToArray());
+			}
+
+			// a source that cannot report its length may hold exactly the maximum, not more; its faults are not lost
+			var exact = new MemoryStream();
+			Assert.True(Zip.Decompress(new MemoryStream(Zip.Compress(bytes))).CopyStreamAsync(exact, null, bytes.Length).Wait(Bound));
+			Assert.Equal(bytes, exact.ToArray());
+			Assert.Throws<AggregateException>(() => Zip.Decompress(new MemoryStream(Zip.Compress(bytes))).CopyStreamAsync(new MemoryStream(), null, bytes.Length - 1).Wait(Bound));
+			Assert.Throws<AggregateException>(() => Zip.Decompress(new MemoryStream(bytes)).CopyToMemoryStreamAsync().Wait(Bound));
 
 			var path = Path.GetTempFileName();
 			try
@@ -138,6 +151,10 @@ namespace SELVARIX.Tests
 			Assert.Equal(4, stat.cbSize);
 			Assert.Equal(2, stat.grfMode);
 			Assert.Throws<NotSupportedException>(() => proxy.Revert());
+			var whole = new MemoryStream();
+			proxy.Seek(0, 0, IntPtr.Zero);
+			proxy.CopyTo(new StreamProxy(whole), long.MaxValue, IntPtr.Zero, IntPtr.Zero);
+			Assert.Equal(new byte[] { 1, 2, 3, 4 }, whole.ToArray());
 		}
 	}
 }

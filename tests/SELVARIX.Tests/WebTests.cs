@@ -2,9 +2,14 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
+using System.Security.Principal;
 using System.Text;
+using System.Threading.Tasks;
+using System.Web;
 using System.Web.Script.Serialization;
+using System.Xml.Linq;
 using SELVARIX.Weld.Base;
 using Xunit;
 
@@ -51,8 +56,19 @@ namespace SELVARIX.Tests
 		}
 	}
 
+	sealed class Reached : HttpAsyncHandlerBase
+	{
+		public override Task ProcessRequestAsync(HttpContext context)
+		{
+			context.Response.Write("reached");
+			return Task.FromResult(0);
+		}
+	}
+
 	public class WebTests : IClassFixture<WebHost>
 	{
+		static readonly TimeSpan Bound = TimeSpan.FromSeconds(20);
+
 		readonly WebHost _host;
 
 		public WebTests(WebHost host)
@@ -122,6 +138,18 @@ namespace SELVARIX.Tests
 		}
 
 		[Fact]
+		public void BundleServesNoConfigurationAndNoCallbackThatIsNotAName()
+		{
+			using (var response = Get("bundle?cb=Web.config"))
+			{
+				Assert.NotEqual(HttpStatusCode.OK, response.StatusCode);
+				Assert.DoesNotContain("SignedKey", Read(response.GetResponseStream()));
+			}
+			using (var response = Get("bundle?not%20a%20name=data/b.txt"))
+				Assert.NotEqual(HttpStatusCode.OK, response.StatusCode);
+		}
+
+		[Fact]
 		public void BundleNotModifiedSinceItsLastModified()
 		{
 			DateTime date;
@@ -156,6 +184,21 @@ namespace SELVARIX.Tests
 			var otherHash = Uri.EscapeDataString(Convert.ToBase64String(new byte[32]));
 			Assert.Equal("", Text("signed?callback=f&a=1&user=" + user + "&hash=" + otherHash));
 			Assert.Equal("", Text("signed?callback=f&a=2&user=" + user + "&hash=" + hash));
+			using (var response = Get("signed?callback=not%20a%20name&a=1"))
+				Assert.NotEqual(HttpStatusCode.OK, response.StatusCode);
+
+			// the signature was made for the anonymous user: it lets no other user through
+			var config = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../examples/Web/Web.config"));
+			var key = Convert.FromBase64String(XDocument.Load(config).Descendants("add").First(add => (string)add.Attribute("key") == "SignedKey").Attribute("value").Value);
+			foreach (var name in new[] { "", "someone" })
+			{
+				var output = new StringWriter();
+				var context = new HttpContext(new HttpRequest("", _host.Root + "signed", "callback=f&a=1&user=" + user + "&hash=" + hash), new HttpResponse(output));
+				context.User = new GenericPrincipal(new GenericIdentity(name), null);
+				var signed = new SignedHttpHandler(new Reached(), key).ProcessRequestAsync(context);
+				Assert.Equal(name == "", ((IAsyncResult)signed).AsyncWaitHandle.WaitOne(Bound) && signed.Status == TaskStatus.RanToCompletion);
+				Assert.Equal(name == "" ? "reached" : "", output.ToString());
+			}
 		}
 	}
 }

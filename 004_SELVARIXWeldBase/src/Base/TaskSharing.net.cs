@@ -45,7 +45,16 @@ namespace SELVARIX.Weld.Base
 			}
 			if (!exists)
 			{
-				var task = MakeAsync(key);
+				System.Threading.Tasks.Task<Value> task;
+				try
+				{
+					task = MakeAsync(key);
+				}
+				catch (System.Exception exception)
+				{
+					tcs.TrySetException(exception);
+					throw;
+				}
 				task.ContinueWith(antecedent => tcs.TrySetFromTask(antecedent));
 			}
 			return tcs.Task.ContinueWith(antecedent => antecedent).Unwrap();
@@ -57,7 +66,7 @@ namespace SELVARIX.Weld.Base
 			{
 				if (_value_by_key.TryGetValue(key, out System.Threading.Tasks.TaskCompletionSource<Value> tcs))
 				{
-					var statusEqual = tcs.Task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion && System.Object.ReferenceEquals(tcs.Task.Result, value);
+					var statusEqual = tcs.Task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion && System.Collections.Generic.EqualityComparer<Value>.Default.Equals(tcs.Task.Result, value);
 					if (statusEqual)
 					{
 						_value_by_key.Remove(key);

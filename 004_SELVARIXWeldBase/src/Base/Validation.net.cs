@@ -101,7 +101,10 @@ namespace SELVARIX.Weld.Base
 				{
 					var error = stream_standard_error.ReadToEnd();
 					if (!string.IsNullOrWhiteSpace(error))
+					{
+						process.DisposeNoThrow();
 						throw new System.ApplicationException(error);
+					}
 				}
 				using (var stream_standard_output = process.StandardOutput)
 				{

@@ -92,7 +92,7 @@ namespace SELVARIX.Weld.Base {
     }
     public override void Fail(string message) {
       ClearBuffer();
-      base.Fail(message);
+      base.Fail(message, null);
       if (FlushBuffer(TraceEventType.Critical)) {
         _inner.Fail(message);
       }

@@ -38,7 +38,7 @@ namespace SELVARIX.Weld.Base
             public SymmetricCipher Cipher { get; private set; }
         }
 
-        private static readonly System.Text.RegularExpressions.Regex ParseVersion = new System.Text.RegularExpressions.Regex("\\[(?<version>.+?)\\](?<body>.+)", System.Text.RegularExpressions.RegexOptions.Compiled);
+        private static readonly System.Text.RegularExpressions.Regex ParseVersion = new System.Text.RegularExpressions.Regex("^\\[(?<version>.+?)\\](?<body>.+)", System.Text.RegularExpressions.RegexOptions.Compiled);
 
         public static bool TryDecrypt(string data, out string result)
         {
@@ -69,7 +69,10 @@ namespace SELVARIX.Weld.Base
             public static CipherData Get(string version)
             {
                 CipherData result = null;
-                CiphersByVersion.TryGetValue(version, out result);
+                lock (_SyncRoot)
+                {
+                    CiphersByVersion.TryGetValue(version, out result);
+                }
                 return result;
             }
 

@@ -24,6 +24,7 @@ namespace SELVARIX.Weld.Base {
             IEnumerator<T> iterator = self.GetEnumerator();
             List<T> buffer = new List<T>();
 
+            using (iterator)
             while (iterator.MoveNext()) {
                 buffer.Add(iterator.Current);
 
@@ -76,10 +77,9 @@ namespace SELVARIX.Weld.Base {
         /// </summary>
         public static void SetDisposable<Key, Value>(IDictionary<Key, Value> dictionary, Key key, Value value_new) {
             Value value;
-            if (dictionary.TryGetValue(key, out value)) {
-                // Intentionally don't check if the new value is the same,
-                // as in many cases we expect the same value but we do
-                // not want to dispose of it if added.
+            if (dictionary.TryGetValue(key, out value) && !ReferenceEquals(value, value_new)) {
+                // The same instance is kept as it is: we do not want to
+                // dispose of the value that is being added.
                 StackDisposable.DisposeIfNeededNoThrow(value);
             }
             dictionary[key] = value_new;
@@ -383,11 +383,16 @@ namespace SELVARIX.Weld.Base {
         /// </summary>
         public static IEnumerable<T> Cycle<T>(IEnumerable<T> source, int count) {
             while (count > 0) {
+                var any = false;
                 foreach (var item_output in source) {
+                    any = true;
                     yield return item_output;
                     if (--count == 0) {
                         yield break;
                     }
+                }
+                if (!any) {
+                    yield break;
                 }
             }
 
@@ -483,7 +488,8 @@ namespace SELVARIX.Weld.Base {
             }
 
             public int GetHashCode(T item) {
-                return item.GetHashCode();
+                // items that the comparer finds equal must hash alike, whatever their own hash codes
+                return 0;
             }
         }
     }

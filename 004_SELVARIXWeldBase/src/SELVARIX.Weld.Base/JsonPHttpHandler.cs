@@ -54,13 +54,22 @@ namespace SELVARIX.Weld.Base
             {
                 parameters.Remove(PARAMETER_INCLUDE_URL);
             }
-            var include_url = !string.IsNullOrWhiteSpace(include_url_text) && bool.Parse(include_url_text);
+            bool include_url;
+            bool.TryParse(include_url_text, out include_url);
 
-            Func<string, string> MakePath = url => server.MapPath(Path.Combine(root, url));
+            Func<string, string> MakePath = url =>
+            {
+                // the application's content only: not its configuration, nor the folders that ASP.NET keeps from clients
+                var path = server.MapPath(Path.Combine(root, url));
+                var top = path.Substring(request.PhysicalApplicationPath.Length).TrimStart(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar)[0];
+                if (path.EndsWith(".config", StringComparison.OrdinalIgnoreCase) || top.Equals("bin", StringComparison.OrdinalIgnoreCase) || top.StartsWith("App_", StringComparison.OrdinalIgnoreCase))
+                    throw new HttpException(404, "not found");
+                return path;
+            };
 
             var parameter_to_urls = Enumerable.Range(0, parameters.Count)
                 .ToDictionary(index => parameters.GetKey(index), index => parameters.GetValues(index).SelectMany(p => p.Split(SPLIT_CHARACTERS)).ToArray());
-            var url_to_task = parameter_to_urls.Values.SelectMany(u => u).ToDictionary(url => url, url => FileAsync.ReadAllText(MakePath(url)));
+            var url_to_task = parameter_to_urls.Values.SelectMany(u => u).Distinct().ToDictionary(url => url, url => FileAsync.ReadAllText(MakePath(url)));
 
             var serializer = new JavaScriptSerializer();
             var buffer = new StringBuilder();
@@ -88,7 +97,7 @@ namespace SELVARIX.Weld.Base
                     }
                     else
                     {
-                        buffer.Append(parameter);
+                        buffer.Append(CheckCallback(parameter));
                         buffer.Append('(');
                         if (include_url)
                         {

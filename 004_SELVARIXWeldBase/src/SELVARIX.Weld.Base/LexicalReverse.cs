@@ -52,7 +52,7 @@ namespace SELVARIX.Weld.Base
         public static bool TryParse(string text, out DateTime date_time)
         {
             long reversed_ticks;
-            if (long.TryParse(text, out reversed_ticks))
+            if (long.TryParse(text, out reversed_ticks) && reversed_ticks >= 0 && reversed_ticks <= DateTime.MaxValue.Ticks)
             {
                 var ticks = DateTime.MaxValue.Ticks - reversed_ticks;
                 date_time = new DateTime(ticks, DateTimeKind.Utc);

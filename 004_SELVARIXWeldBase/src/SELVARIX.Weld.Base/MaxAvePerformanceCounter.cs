@@ -106,7 +106,7 @@ namespace SELVARIX.Weld.Base
 			}
 		}
 		
-		private static int disposed = 0;
+		private int disposed = 0;
 
 		public void Dispose()
 		{
@@ -115,7 +115,11 @@ namespace SELVARIX.Weld.Base
 				var didDisposedSelf = 0 == Interlocked.Exchange(ref disposed, 1);
 				if (didDisposedSelf)
 				{
-					timer.DisposeNoThrow();
+					// the timer is shared: it goes on flushing the other counters
+					lock (allCounters)
+					{
+						allCounters.Remove(this);
+					}
 				}
 			}
 			catch (Exception ex)

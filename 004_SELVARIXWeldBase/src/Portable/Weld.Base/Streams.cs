@@ -130,10 +130,11 @@ namespace SELVARIX.Weld.Base
       var memory_source = source as MemoryStream;
       var memory_target = target as MemoryStream;
 
-      if (memory_source != null)
+      ArraySegment<byte> segment_source;
+      if (memory_source != null && memory_source.TryGetBuffer(out segment_source))
       {
-        var buffer_source = memory_source.GetBuffer();
-        var index_source = checked((int) memory_source.Position);
+        var buffer_source = segment_source.Array;
+        var index_source = checked(segment_source.Offset + (int) memory_source.Position);
         var length_source = checked((int) Math.Min(
           byte_maximum, memory_source.Length - memory_source.Position));
 
@@ -181,8 +182,9 @@ namespace SELVARIX.Weld.Base
       {
         cancelToken.ThrowIfCancellationRequested();
 
-        var buffer_count = checked((int) Math.Min(buffers [buffer_index].Length,
-                                                  byte_maximum - byte_total));
+        // one byte more than the maximum, to tell a source that holds too many bytes
+        var buffer_count = checked((int) Math.Min(buffers [buffer_index].Length - 1,
+                                                  byte_maximum - byte_total) + 1);
         var read_task = source.ReadAsync(buffers [buffer_index], 0, buffer_count);
 
         if (write_task == null)
@@ -206,7 +208,7 @@ namespace SELVARIX.Weld.Base
 
         byte_total += read;
         write_task = target.WriteAsync(buffers [buffer_index], 0, read);
-        if (byte_total >= byte_maximum)
+        if (byte_total > byte_maximum)
         {
           var message = string.Format("too many bytes read: {0} > {1}",
             byte_total, byte_maximum);
@@ -239,6 +241,7 @@ namespace SELVARIX.Weld.Base
       return source.CopyStreamToStreamAsync(buffer).ContinueWith(
         task =>
         {
+          task.Wait();
           buffer.Seek(0, SeekOrigin.Begin);
           return buffer;
         }, TaskContinuationOptions.ExecuteSynchronously);

@@ -40,6 +40,9 @@ namespace SELVARIX.Weld.Base
 			if (!items.Any()) {
 				throw new Exception("items contains no elements");
 			}
+			if (!(totalWeight > 0)) {
+				throw new Exception("items have no weight");
+			}
 
 			while (true) {
 				var random = _random.Value.NextDouble() * totalWeight;

@@ -21,7 +21,7 @@ namespace SELVARIX.Weld.Base
 												out UInt32 lpBytesPerSector, out UInt32 lpNumberOfFreeClusters,
 												out UInt32 lpTotalNumberOfClusters);
 	
-		[DllImport("kernel32.dll", EntryPoint = "GetCompressedFileSize", SetLastError = true)]
+		[DllImport("kernel32.dll", EntryPoint = "GetCompressedFileSize", CharSet = CharSet.Auto, SetLastError = true)]
 		static extern UInt32 GetCompressedFileSize(string lpFileName, out UInt32 lpFileSizeHigh);
 	
 		// returns actual size on disk (also for compressed and sparse files)

@@ -76,6 +76,7 @@ namespace SELVARIX.Weld.Base
             using (StringWriter output = new StringWriter()) {
                 using(XmlTextWriter writer = new XmlTextWriter(output)) {
                     writeXML(writer);
+                    writer.Close();
                     string xml = output.ToString();
                     return xml;
                 }

@@ -12,7 +12,7 @@ namespace SELVARIX.Weld.Base
         // This enumerates through the package's parts, sizing each part
 		public static long ArchiveLength(Stream archive)
 		{
-			using (Package package = Package.Open(archive, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite)) {
+			using (Package package = Package.Open(archive, System.IO.FileMode.Open, System.IO.FileAccess.Read)) {
                 long result = 0;
 				PackagePartCollection parts = package.GetParts();
                 foreach (PackagePart part in parts) {
@@ -85,7 +85,7 @@ namespace SELVARIX.Weld.Base
 
 		private static IEnumerable<Task> _ExpandAsync(Stream archive, Func<string, Stream> MakeStream)
         {
-			using (Package package = Package.Open(archive, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite))
+			using (Package package = Package.Open(archive, System.IO.FileMode.Open, System.IO.FileAccess.Read))
 			{
 				PackagePartCollection parts = package.GetParts();
 				foreach (PackagePart part in parts)

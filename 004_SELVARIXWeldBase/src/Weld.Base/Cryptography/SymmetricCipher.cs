@@ -32,7 +32,7 @@ namespace SELVARIX.Weld.Base
         _algorithm = algo;
         _algorithm.Key = initger.GetBytes(keySize);
         initger.IterationCount += 3;              // Don't just reuse the same hash sequence
-        _algorithm.IV = initger.GetBytes(ivSize);
+        _algorithm.IV = initger.GetBytes(Math.Min(ivSize, _algorithm.BlockSize / 8)); // an IV is one block
       }
     }
 

@@ -39,9 +39,9 @@ namespace SELVARIX.Weld.Base
                 for (int i = 0; i < raw.Length; i++)
                 {
                     tmp             = encodingString.IndexOf(raw[i]);
-                    if (tmp < 0)
+                    if (tmp < 0 || tmp >= Base)
                         return false;
-                    result += (byte)(tmp * (byte)Math.Pow(Base, i));
+                    result = checked((byte)(result + (ulong)tmp * (ulong)Math.Pow(Base, i)));
                 }
                 return true;
             }
@@ -49,7 +49,7 @@ namespace SELVARIX.Weld.Base
         }
         static int _getWidth(byte bits, byte Base)
         {
-            int width = (int)Math.Ceiling(bits / (Base / 2.0));
+            int width = _encodeToString(ulong.MaxValue >> (64 - bits), 0, Base, false).Length;
             return width;
         }
 
@@ -144,9 +144,9 @@ namespace SELVARIX.Weld.Base
                 for (int i = 0; i < raw.Length; i++)
                 {
                     tmp             = encodingString.IndexOf(raw[i]);
-                    if (tmp < 0)
+                    if (tmp < 0 || tmp >= Base)
                         return false;
-                    result += (byte)(tmp * (byte)Math.Pow(Base, i));
+                    result = checked((byte)(result + (ulong)tmp * (ulong)Math.Pow(Base, i)));
                 }
                 return true;
             }
@@ -182,9 +182,9 @@ namespace SELVARIX.Weld.Base
                 for (int i = 0; i < raw.Length; i++)
                 {
                     tmp = encodingString.IndexOf(raw[i]);
-                    if (tmp < 0)
+                    if (tmp < 0 || tmp >= Base)
                         return false;
-                    result += (ushort)(tmp * (ushort)Math.Pow(Base, i));
+                    result = checked((ushort)(result + (ulong)tmp * (ulong)Math.Pow(Base, i)));
                 }
                 return true;
             }
@@ -220,9 +220,9 @@ namespace SELVARIX.Weld.Base
                 for (int i = 0; i < raw.Length; i++)
                 {
                     tmp = encodingString.IndexOf(raw[i]);
-                    if (tmp < 0)
+                    if (tmp < 0 || tmp >= Base)
                         return false;
-                    result += (uint)(tmp * (uint)Math.Pow(Base, i));
+                    result = checked((uint)(result + (ulong)tmp * (ulong)Math.Pow(Base, i)));
                 }
                 return true;
             }
@@ -259,13 +259,13 @@ namespace SELVARIX.Weld.Base
                 for (int i = 0; i < raw.Length; i++)
                 {
                     tmp = encodingString.IndexOf(raw[i]);
-                    if (tmp < 0)
+                    if (tmp < 0 || tmp >= Base)
                         return false;
-                    result += checked((ulong)tmp * (ulong)Math.Pow(Base, i));
+                    result = checked(result + (ulong)tmp * (ulong)Math.Pow(Base, i));
                 }
                 return true;
             }
-            catch (OverflowException) { return true; }
+            catch (OverflowException) { return false; }
             catch { return false; }
         }
         /// <summary>

@@ -13,7 +13,7 @@ namespace SELVARIX.Weld.Base {
         }
 
         public override bool CanConvertFrom(ITypeDescriptorContext context, Type source_type) {
-            return typeof(System.Collections.IEnumerable).IsAssignableFrom(source_type);
+            return typeof(string).IsAssignableFrom(source_type);
         }
 
         public override bool CanConvertTo(ITypeDescriptorContext context, Type target_type) {

@@ -75,7 +75,7 @@ namespace SELVARIX.Weld.Base {
         static public Exception UnderlyingAggregate(this Exception error) {
             while (error != null) {
                 var agg = error as AggregateException;
-                if (agg != null) {
+                if (agg != null && agg.InnerExceptions.Count == 1) {
                     error = agg.InnerExceptions.Single();
                 } else {
                     return error;
@@ -171,7 +171,7 @@ namespace SELVARIX.Weld.Base {
                 return codes[0];
             }
             ex.TraceException();
-            if (propagateException) { throw ex; }
+            if (propagateException) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex).Throw(); }
             return HttpStatusCode.InternalServerError;
         }
     }

@@ -38,15 +38,17 @@ namespace SELVARIX.Weld.Base {
             get {
                 var input = _input();
 
-                if (false == _calculated || false == _lastInput.Equals(input)) {
+                if (false == _calculated || false == Equals(_lastInput, input)) {
                     // critical section to avoid multiple calls of _predicate on the same input
                     var lockTaken = false;
                     var inputLock = _input;
                     try {
                         Monitor.Enter(inputLock, ref lockTaken);
-                        _calculated = true;
-                        _lastInput = input;
-                        _lastValue = _predicate(_lastInput);
+                        if (false == _calculated || false == Equals(_lastInput, input)) {
+                            _lastValue = _predicate(input);
+                            _lastInput = input;
+                            _calculated = true;
+                        }
                     } finally {
                         if (lockTaken)
                             Monitor.Exit(inputLock);

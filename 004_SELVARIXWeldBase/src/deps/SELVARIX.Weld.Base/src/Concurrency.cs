@@ -488,6 +488,7 @@ namespace SELVARIX.Weld.Base {
 				Validation.Assert(degree_of_parallelism >= 1, @"DegreeOfParallelism = {0} < 1", degree_of_parallelism);
 				var errors = new List<Exception>();
 				var pending = items.GetEnumerator();
+				tcs.Task.ContinueWith(_ => { lock (pending) pending.Dispose(); });
 				var running = 0;
 				Func<bool> StartOneTask = null;
 				StartOneTask = () => {

@@ -35,11 +35,17 @@ namespace SELVARIX.Weld.Base
 
         void IStream.CopyTo(IStream pstm, long cb, IntPtr pcbRead, IntPtr pcbWritten)
         {
-            var buffer = new byte[cb];
+            var buffer = new byte[Math.Min(cb, 81920)];
 
-            var read = _stream.Read(buffer, 0, (int)cb);
-            WriteInt64(pcbRead, read);
-            pstm.Write(buffer, read, pcbWritten);
+            long total = 0;
+            int read;
+            while (total < cb && (read = _stream.Read(buffer, 0, (int)Math.Min(buffer.Length, cb - total))) > 0)
+            {
+                pstm.Write(buffer, read, IntPtr.Zero);
+                total += read;
+            }
+            WriteInt64(pcbRead, total);
+            WriteInt64(pcbWritten, total);
         }
 
         void IStream.LockRegion(Int64 libOffset, Int64 cb, int dwLockType)

@@ -190,7 +190,7 @@ namespace SELVARIX.Weld.Base {
 			_ranges.Clear();
 
 			var lhs = lhs_list.GetEnumerator();
-			var rhs = rhs_list.GetEnumerator();
+			var rhs = (rhs_list == _ranges ? lhs_list : rhs_list).GetEnumerator();
 
 			var lhs_index = int.MinValue + 1;
 			var rhs_index = int.MinValue + 1;

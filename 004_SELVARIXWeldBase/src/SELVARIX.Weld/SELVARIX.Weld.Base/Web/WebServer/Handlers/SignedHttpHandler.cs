@@ -297,7 +297,7 @@ namespace SELVARIX.Weld.Base
 
 				// construct response
 				var serializer = new JavaScriptSerializer();
-				var callback = context.Request.QueryString[QUERY_CALLBACK];
+				var callback = CheckCallback(Callback(context));
 
 				// write out script
 				var response = new
@@ -337,6 +337,11 @@ namespace SELVARIX.Weld.Base
 				// done
 				yield break;
 			}
+
+			// verify that the signed user is the one making the request
+			byte[] user_data, user_salt;
+			Split(user_actual, out user_data, out user_salt);
+			Validate(user_actual, encoding.GetBytes(user_identity.Name), user_salt);
 
 			// verification succeeded, now handle main request
 			using (var inner = ProcessRequestAsyncInner(context))

@@ -56,13 +56,20 @@ namespace SELVARIX.Tests
 		}
 	}
 
-	sealed class Reached : HttpAsyncHandlerBase
+	// an inner handler that says it was reached; not an HttpAsyncHandlerBase, whose counters would share DiagnosticsTests' values under Mono
+	sealed class Reached : IHttpAsyncHandler
 	{
-		public override Task ProcessRequestAsync(HttpContext context)
+		public IAsyncResult BeginProcessRequest(HttpContext context, AsyncCallback callback, object state)
 		{
 			context.Response.Write("reached");
-			return Task.FromResult(0);
+			var done = Task.FromResult(state);
+			callback(done);
+			return done;
 		}
+
+		public void EndProcessRequest(IAsyncResult result) { }
+		public void ProcessRequest(HttpContext context) { }
+		public bool IsReusable { get { return true; } }
 	}
 
 	public class WebTests : IClassFixture<WebHost>

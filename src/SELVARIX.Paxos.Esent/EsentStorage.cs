@@ -53,14 +53,14 @@ namespace SELVARIX.Paxos.Esent
                 }
                 else
                 {
-                    using (new TimerScope("EsentStorage.EsentStorage RecordAccept", (object)pathStorage, true, true, null, null, null))
+                    using (new TimerScope("EsentStorage.EsentStorage RecordAccept", pathStorage, true, true, null, null, null))
                     {
                         foreach (Storage.InstanceStop instance_accept in _storage.InstanceStops(Storage.TableName.Accept))
                         {
                             _RecordAccept(instance_accept.Instance);
                         }
                     }
-                    using (new TimerScope("EsentStorage.EsentStorage RecordLearn", (object)pathStorage, true, true, null, null, null))
+                    using (new TimerScope("EsentStorage.EsentStorage RecordLearn", pathStorage, true, true, null, null, null))
                     {
                         foreach (Storage.InstanceStop instance_stop in _storage.InstanceStops(Storage.TableName.Learn))
                         {

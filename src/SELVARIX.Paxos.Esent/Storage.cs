@@ -56,7 +56,7 @@ namespace SELVARIX.Paxos.Esent {
 		private readonly bool		_wasNew;
 		private readonly string		_pathStorage;
 		private readonly string		_pathDatabase;
-		private readonly IDictionary<TableName, IDictionary<string, JET_COLUMNID>> _IdByColumnbyTable = new Dictionary<TableName, IDictionary<string, JET_COLUMNID>> { };
+		private readonly IDictionary<TableName, IDictionary<string, JET_COLUMNID>> _IdByColumnByTable = new Dictionary<TableName, IDictionary<string, JET_COLUMNID>> { };
 		private readonly Func<IFormatter> _MakeFormatter;
 
 		public
@@ -98,7 +98,7 @@ namespace SELVARIX.Paxos.Esent {
 							foreach (var table in Enum.GetValues(typeof(TableName)).Cast<TableName>()) {
 								using (var tbl = new Table(session, database, ToString(table), OpenTableGrbit.None)) {
 									var idByColumn = Api.GetColumnDictionary(session, tbl);
-									_IdByColumnbyTable.Add(table, idByColumn);
+									_IdByColumnByTable.Add(table, idByColumn);
 								}
 							}
 						}
@@ -182,7 +182,7 @@ namespace SELVARIX.Paxos.Esent {
 		InstanceStops(TableName tableName) {
 			using (var connection = MakeConnection()) {
 			var table = connection.Table(tableName);
-			var idByColumn = _IdByColumnbyTable[tableName];
+			var idByColumn = _IdByColumnByTable[tableName];
 			if (Api.TryMoveFirst(connection, table)) {
 				do {
 					var instance = Api.RetrieveColumnAsInt32(connection, table, idByColumn[COLUMN_INSTANCE]).Value;
@@ -198,7 +198,7 @@ namespace SELVARIX.Paxos.Esent {
 		Messages<T>(TableName tableName) {
 			using (var connection = MakeConnection()) {
 			var table = connection.Table(tableName);
-			var idByColumn = _IdByColumnbyTable[tableName];
+			var idByColumn = _IdByColumnByTable[tableName];
 			foreach (var e in _Messages<T>(connection, table, idByColumn))
 				yield return e;
 			}
@@ -213,7 +213,7 @@ namespace SELVARIX.Paxos.Esent {
 				Api.JetSetCurrentIndex(connection, table, null);
 				Api.MakeKey(connection, table, instance, MakeKeyGrbit.NewKey);
 				if (Api.TrySeek(connection, table, SeekGrbit.SeekEQ)) {
-					var idByColumn = _IdByColumnbyTable[tableName];
+					var idByColumn = _IdByColumnByTable[tableName];
 					var message = _Message<T>(connection, table, idByColumn, _MakeFormatter());
 					return message;
 				}
@@ -227,7 +227,7 @@ namespace SELVARIX.Paxos.Esent {
 			using (var connection = MakeConnection()) {
 			var table = connection.Table(tableName);
 			using (var transaction = new Transaction(connection)) {
-			var idByColumn = _IdByColumnbyTable[tableName];
+			var idByColumn = _IdByColumnByTable[tableName];
 			var numTruncated = 0;
 			Api.JetSetCurrentIndex(connection, table, null);
 			if (Api.TryMoveFirst(connection, table)) {
@@ -283,7 +283,7 @@ namespace SELVARIX.Paxos.Esent {
 			}
 			using (var connection = MakeConnection()) {
 			var table	= connection.Table(tableName);
-			var idByColumn = _IdByColumnbyTable[tableName];
+			var idByColumn = _IdByColumnByTable[tableName];
 			for (;;)
 			using (var transaction = new Transaction(connection)) {
 				try {

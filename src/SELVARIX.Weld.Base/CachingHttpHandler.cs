@@ -149,11 +149,11 @@ namespace SELVARIX.Weld.Base
 					// in certain use cases, for example client-side scripts like CacheForRandomPeriodHttpHandler,
 					// the client might repeatedly ask for new resource when If-Modified-Since header works fine
 					// we manually check that header while pretending to support cache validation as required
-					var hif1 = request.Headers.Get(Network.ToString(HttpRequestHeader.IfModifiedSince));
-					DateTime hif2;
-					if (Date.TryParseHttpDate(hif1, out hif2))
+					var if_modified_since_text = request.Headers.Get(Network.ToString(HttpRequestHeader.IfModifiedSince));
+					DateTime if_modified_since;
+					if (Date.TryParseHttpDate(if_modified_since_text, out if_modified_since))
 					{
-						if (last_modified <= hif2)
+						if (last_modified <= if_modified_since)
 						{
 							response.StatusCode = (int)HttpStatusCode.NotModified;
 							yield break;
@@ -179,8 +179,8 @@ namespace SELVARIX.Weld.Base
 					// in certain use cases, for example client-side scripts like CacheForRandomPeriodHttpHandler,
 					// the client might repeatedly ask for new resource when If-None-Match header works fine
 					// we manually check that header while pretending to support cache validation as required
-					var hif1 = request.Headers.Get(Network.ToString(HttpRequestHeader.IfNoneMatch));
-					if (hif1 == etag)
+					var if_none_match = request.Headers.Get(Network.ToString(HttpRequestHeader.IfNoneMatch));
+					if (if_none_match == etag)
 					{
 						response.StatusCode = (int)HttpStatusCode.NotModified;
 						yield break;
@@ -201,8 +201,7 @@ namespace SELVARIX.Weld.Base
 		/// </summary>
 		public override Task ProcessRequestAsync(HttpContext context)
 		{
-			var tf = Task.Factory;
-			return tf.Iterate(_ProcessRequestAsync(context)).ContinueWith
+			return Task.Factory.Iterate(_ProcessRequestAsync(context)).ContinueWith
 				(
 					t => 
 					{ 

@@ -335,8 +335,8 @@ namespace SELVARIX.Weld.Base {
 					} catch (Exception ex) {
 						message += " FORMAT ERROR:" + ex.Message;
 					}
-					var agg = new WrapException(message, ExtractException(antecedent), stackTrace);
-					tcs.SetException(agg);
+					var wrapped = new WrapException(message, ExtractException(antecedent), stackTrace);
+					tcs.SetException(wrapped);
 				} else {
 					tcs.SetFromTask(antecedent);
 				}
@@ -427,7 +427,7 @@ namespace SELVARIX.Weld.Base {
 					} catch (Exception e) {
 						e.Swallow();
 					}
-				}, _source, timeout, TimeSpan.FromMilliseconds(-1));
+				}, _source, timeout, Timeout.InfiniteTimeSpan);
 			}
 
 			public void Dispose() {

@@ -15,7 +15,7 @@ namespace SELVARIX.Weld.Base
         #endregion //**** Variables/Accessors
         static string _encodeToString(ulong data, int width, byte Base = 36, bool Padding = true)
         {
-            StringBuilder output             = new StringBuilder();;
+            StringBuilder output             = new StringBuilder();
             do
             {
                 output.Insert(0, encodingChars[data % Base].ToString());
@@ -34,7 +34,6 @@ namespace SELVARIX.Weld.Base
                     return false;
                 char[] raw = source.ToCharArray();
                 Array.Reverse(raw); 
-                var TYPENAME = result.GetType().Name;
                 int tmp;
                 for (int i = 0; i < raw.Length; i++)
                 {
@@ -139,7 +138,6 @@ namespace SELVARIX.Weld.Base
                     return false;
                 char[] raw = source.ToCharArray();
                 Array.Reverse(raw); 
-                var TYPENAME = result.GetType().Name;
                 int tmp;
                 for (int i = 0; i < raw.Length; i++)
                 {
@@ -277,7 +275,7 @@ namespace SELVARIX.Weld.Base
             try
             {
                 if (Base % 2 == 1) Base++;
-                int X = 0;
+                int index = 0;
                 ulong tmpResult;
                 // Find the . seperator
                 int dotOccurance = baseString.IndexOf(".");
@@ -286,14 +284,14 @@ namespace SELVARIX.Weld.Base
                 if (TryParse(baseString.Substring(0, dotOccurance), out tmpResult, Base))
                 {
                     byte[] tmpBytes = BitConverter.GetBytes(tmpResult);
-                    for (; X < 8; X++)
-                        guidBytes[X] = tmpBytes[X];
+                    for (; index < 8; index++)
+                        guidBytes[index] = tmpBytes[index];
 
                     if (TryParse(baseString.Substring(dotOccurance + 1), out tmpResult, Base))
                     {
                         tmpBytes = BitConverter.GetBytes(tmpResult);
-                        for (; X < 16; X++)
-                            guidBytes[X] = tmpBytes[X - 8];
+                        for (; index < 16; index++)
+                            guidBytes[index] = tmpBytes[index - 8];
                         result = new Guid(guidBytes);
                         return true;
                     }

@@ -206,7 +206,7 @@ namespace SELVARIX.Weld.Base
 			var result = (uint) Marshal.GetHRForException(error);
 
 			// see WIN32 DS Ch. 12 Table 12-6 Retriving system error codes
-			return (result == 0x80070050 || result == 0x800700B7);
+			return (result == Win32.HR_ERROR_FILE_EXISTS || result == Win32.HR_ERROR_ALREADY_EXISTS);
 		}
 		#endregion
 

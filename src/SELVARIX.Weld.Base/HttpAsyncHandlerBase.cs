@@ -61,17 +61,17 @@ namespace SELVARIX.Weld.Base
         {
             var type = GetType();
             var counters = Concurrency.Memoize(
-                _countersByInstance,
-                _countersByInstanceMutex,
+                _countersByType,
+                _countersByTypeMutex,
                 type,
                 i => new HandlerCounters(type.Name));
 
             return counters != null && counters.TryUpdate(value);
         }
 
-        static readonly Dictionary<Type, HandlerCounters> _countersByInstance = new Dictionary<Type, HandlerCounters>();
+        static readonly Dictionary<Type, HandlerCounters> _countersByType = new Dictionary<Type, HandlerCounters>();
 
-        static readonly ReaderWriterLockSlim _countersByInstanceMutex = new ReaderWriterLockSlim();
+        static readonly ReaderWriterLockSlim _countersByTypeMutex = new ReaderWriterLockSlim();
         #endregion
 
         public abstract Task ProcessRequestAsync(HttpContext context);
@@ -84,7 +84,7 @@ namespace SELVARIX.Weld.Base
 			var encodedeflate = request_encoding.Contains("deflate");
 			if (encodegzip || encodedeflate)
 			{
-				var stream_gzip_destination = new MemoryStream((checked((int) stream_source.Length)));
+				var stream_gzip_destination = new MemoryStream(checked((int) stream_source.Length));
                 Stream stream_compress;
                 if (encodegzip) {
                     stream_compress = new GZipStream( stream_gzip_destination, CompressionMode.Compress, true);

@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 
 namespace SELVARIX.Weld.Base {
     /// <summary>
@@ -14,7 +13,7 @@ namespace SELVARIX.Weld.Base {
 
         private readonly Func<TInput> _input;
 
-        private readonly Func<TInput, TResult> _predicate;
+        private readonly Func<TInput, TResult> _compute;
         private bool _calculated;
         private TInput _lastInput;
         private TResult _lastValue;
@@ -23,11 +22,11 @@ namespace SELVARIX.Weld.Base {
 
         #region constructors
 
-        public LazyWithDependency(Func<TInput> input, Func<TInput, TResult> predicate) {
+        public LazyWithDependency(Func<TInput> input, Func<TInput, TResult> compute) {
             Validation.AssertArgument(null != input, "input must not be null");
-            Validation.AssertArgument(null != predicate, "predicate must not be null");
+            Validation.AssertArgument(null != compute, "compute must not be null");
             _input = input;
-            _predicate = predicate;
+            _compute = compute;
         }
 
         #endregion
@@ -39,19 +38,13 @@ namespace SELVARIX.Weld.Base {
                 var input = _input();
 
                 if (false == _calculated || false == Equals(_lastInput, input)) {
-                    // critical section to avoid multiple calls of _predicate on the same input
-                    var lockTaken = false;
-                    var inputLock = _input;
-                    try {
-                        Monitor.Enter(inputLock, ref lockTaken);
+                    // critical section to avoid multiple calls of _compute on the same input
+                    lock (_input) {
                         if (false == _calculated || false == Equals(_lastInput, input)) {
-                            _lastValue = _predicate(input);
+                            _lastValue = _compute(input);
                             _lastInput = input;
                             _calculated = true;
                         }
-                    } finally {
-                        if (lockTaken)
-                            Monitor.Exit(inputLock);
                     }
                 }
 

@@ -59,16 +59,12 @@ namespace SELVARIX.Weld.Base
 		{
 			try
 			{
-				var total = 0;
-				var updated = 0;
 				lock (allCounters)
 				{
 					allCounters.ForEach(c =>
 					{
-						total++;
 						if (c.isStale)
 						{
-							updated++;
 							long theSum, theMax, theSampleCount;
 							lock (c.syncObj)
 							{

@@ -56,8 +56,7 @@ namespace SELVARIX.Weld.Base
 
         public FileStream MakeTemporaryFile()
         {
-            var get = FileSystem.MakeTemporaryFile(PathTemporary, FileOptions.Asynchronous | FileOptions.DeleteOnClose, FileShare.None);
-            return get;
+            return FileSystem.MakeTemporaryFile(PathTemporary, FileOptions.Asynchronous | FileOptions.DeleteOnClose, FileShare.None);
         }
 
         public virtual object Clone()

@@ -88,8 +88,8 @@ namespace SELVARIX.Weld.Base {
 
 		public int Minimum {
 			get {
-				var last = _ranges.First();
-				var result = last.Index;
+				var first = _ranges.First();
+				var result = first.Index;
 				return result;
 			}
 		}

@@ -11,11 +11,11 @@ namespace SELVARIX.Weld.Base
   public static class ResultsPage
   {
     public static Task ForEachAsync<T>(Task<IResultsPage<T>> results_page_task, Func<T, Task> ActionAsync)
-    { return TaskFactoryExtensions.Iterate(Task.Factory, _ForEachAsync(results_page_task, ActionAsync)); }
+    { return Task.Factory.Iterate(_ForEachAsync(results_page_task, ActionAsync)); }
 
     public static IEnumerable<Task> _ForEachAsync<T>(Task<IResultsPage<T>> results_page_task, Func<T, Task> ActionAsync)
     {
-      using (var X = new TimerScope("ResultsPage.ForEachAsync"))
+      using (new TimerScope("ResultsPage.ForEachAsync"))
       {
         for (; ; )
         {
@@ -78,7 +78,7 @@ namespace SELVARIX.Weld.Base
       CancellationToken token,
       Func<long, Task> OnEachPage)
     {
-      using (var X = new TimerScope("ResultsPage.ForManyAsync"))
+      using (new TimerScope("ResultsPage.ForManyAsync"))
       {
         long processed = 0;
 

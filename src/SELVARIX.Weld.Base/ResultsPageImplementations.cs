@@ -114,10 +114,10 @@ namespace SELVARIX.Weld.Base {
 			}
 
 			return Task.WhenAny(_tasks).ContinueWith(antecedent => {
-				var fn = antecedent.Result;
-				this._tasks.Remove(fn);
+				var finished = antecedent.Result;
+				this._tasks.Remove(finished);
 
-				var next_page = fn.Result;
+				var next_page = finished.Result;
 				return (IResultsPage<T>)new ResultsPages<T>(this._tasks, next_page);
 			});
 		}

@@ -19,10 +19,8 @@ namespace SELVARIX.Weld.Base
 
       try
       {
-        store.Certificates.Cast<X509Certificate2>();
-
-        foreach (var X in store.Certificates)
-          yield return X;
+        foreach (var certificate in store.Certificates.Cast<X509Certificate2>())
+          yield return certificate;
       }
       finally
       {

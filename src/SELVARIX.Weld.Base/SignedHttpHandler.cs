@@ -305,11 +305,11 @@ namespace SELVARIX.Weld.Base
 					user = Convert.ToBase64String(user),
 					hash = Convert.ToBase64String(hash),
 				};
-				var responsed = callback + "(" + serializer.Serialize(response) + ")";
+				var script = callback + "(" + serializer.Serialize(response) + ")";
 
 				// write script to response
 				{
-					var response_array = context.Response.ContentEncoding.GetBytes(responsed);
+					var response_array = context.Response.ContentEncoding.GetBytes(script);
 					context.Response.ContentType = "text/javascript";
 
 					// obtain output and flush response
@@ -357,8 +357,7 @@ namespace SELVARIX.Weld.Base
 		public override Task ProcessRequestAsync(HttpContext context)
 		{
 			// spawn iterative task
-			var tf = Task.Factory;
-			return tf.Iterate(_ProcessRequestAsync(context));
+			return Task.Factory.Iterate(_ProcessRequestAsync(context));
 		}
 	}
 }

@@ -52,8 +52,8 @@ namespace SELVARIX.Weld.Base
 
     private static IEnumerable<Task> _ReadBufferAsync (Stream stream, byte [] buffer, int byte_index, int byte_count)
     {
-      var tt_byte = byte_count;
-      var tb_byte = 0;
+      var byte_expected = byte_count;
+      var byte_read = 0;
       while (byte_count > 0)
       {
         using (var read_task = stream.ReadAsync(buffer, byte_index, byte_count))
@@ -64,9 +64,9 @@ namespace SELVARIX.Weld.Base
           if (read <= 0)
           {
             throw new IOException(string.Format(
-              "buffer underflow: {0} of {1} expected.", tb_byte, tt_byte));
+              "buffer underflow: {0} of {1} expected.", byte_read, byte_expected));
           }
-          tb_byte += read;
+          byte_read += read;
           byte_index += read;
           byte_count -= read;
         }
@@ -163,9 +163,9 @@ namespace SELVARIX.Weld.Base
           {
             yield return read_task;
 
-            var read2 = read_task.Result;
-            write += read2;
-            margin -= read2;
+            var count_read = read_task.Result;
+            write += count_read;
+            margin -= count_read;
           }
         }
         while (margin != 0);

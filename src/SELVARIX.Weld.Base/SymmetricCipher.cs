@@ -24,15 +24,15 @@ namespace SELVARIX.Weld.Base
       const int HASH_ITERATIONS = 7;
       byte[] saltBytes = Encoding.UTF8.GetBytes(salt);
 
-      using (var initger = new Rfc2898DeriveBytes(key, saltBytes, HASH_ITERATIONS))
+      using (var deriveBytes = new Rfc2898DeriveBytes(key, saltBytes, HASH_ITERATIONS))
       {
         salt = null;
         key = null;
 
         _algorithm = algo;
-        _algorithm.Key = initger.GetBytes(keySize);
-        initger.IterationCount += 3;              // Don't just reuse the same hash sequence
-        _algorithm.IV = initger.GetBytes(Math.Min(ivSize, _algorithm.BlockSize / 8)); // an IV is one block
+        _algorithm.Key = deriveBytes.GetBytes(keySize);
+        deriveBytes.IterationCount += 3;              // Don't just reuse the same hash sequence
+        _algorithm.IV = deriveBytes.GetBytes(Math.Min(ivSize, _algorithm.BlockSize / 8)); // an IV is one block
       }
     }
 

@@ -360,13 +360,13 @@ namespace SELVARIX.Weld.Base
         /// </summary>
         public static IEnumerable ForceEvaluation(IEnumerable enumerable)
         {
-            var word = TypesPortable.FindIEnumerableGeneric(enumerable.GetType());
+            var ienumerable_generic = TypesPortable.FindIEnumerableGeneric(enumerable.GetType());
 
-            if (word != null)
+            if (ienumerable_generic != null)
             {
-                Type generic_test = word.GetGenericArguments().Single();
+                Type element_type = ienumerable_generic.GetGenericArguments().Single();
 
-                var method = _method_to_array.MakeGenericMethod(generic_test);
+                var method = _method_to_array.MakeGenericMethod(element_type);
 
                 Array result = (Array)method.Invoke(null, new object[] { enumerable });
 
